@@ -5,12 +5,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p ../run
-pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
 su postgres -c "psql -q" <<'SQL'
 SELECT 'CREATE ROLE spdv LOGIN PASSWORD ''spdv''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'spdv')\gexec
 SELECT 'CREATE DATABASE spdv OWNER spdv' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'spdv')\gexec
 SQL
-PGPASSWORD=spdv psql -h localhost -U spdv -d spdv -q -f SqlServer/schema.sql
+PGPASSWORD=spdv PGOPTIONS="-c client_min_messages=warning" psql -h localhost -U spdv -d spdv -q -f SqlServer/schema.sql
 if ! (: </dev/tcp/127.0.0.1/1433) 2>/dev/null; then
   dotnet build SqlServer -v q -nologo >/dev/null
   nohup dotnet SqlServer/bin/Debug/net10.0/SqlServer.dll </dev/null >../run/sqlserver.log 2>&1 &
