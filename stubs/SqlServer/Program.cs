@@ -46,7 +46,6 @@ class Session(TcpClient client, string pg)
                     case 0x01: Send(Execute(Encoding.Unicode.GetString(data, SkipHeaders(data), data.Length - SkipHeaders(data)), [])); break;
                     case 0x03: Send(Rpc(data)); break;
                     case 0x0E: Send(Transaction(data)); break;
-                    case 0x06: Send(Done(0x20, 0)); break;
                     default: return;
                 }
             }
@@ -204,40 +203,10 @@ class Session(TcpClient client, string pg)
         switch (type)
         {
             case 0xE7 or 0xEF:
-                int max = BitConverter.ToUInt16(data, p);
                 p += 2 + 5;
-                var text = new MemoryStream();
-                if (max == 0xFFFF)
-                {
-                    // PLP: total length, then chunks up to one of length 0.
-                    if (BitConverter.ToUInt64(data, p) == ulong.MaxValue)
-                        return DBNull.Value;
-                    p += 8;
-                    for (int chunk; (chunk = BitConverter.ToInt32(data, p)) > 0; p += 4 + chunk)
-                        text.Write(data, p + 4, chunk);
-                    p += 4;
-                }
-                else
-                {
-                    int length = BitConverter.ToUInt16(data, p);
-                    p += 2;
-                    if (length == 0xFFFF)
-                        return DBNull.Value;
-                    text.Write(data, p, length);
-                    p += length;
-                }
-                return Encoding.Unicode.GetString(text.ToArray());
-            case 0x26:
-                int size = data[p + 1];
-                p += 2 + size;
-                return size switch
-                {
-                    0 => DBNull.Value,
-                    1 => data[p - 1],
-                    2 => BitConverter.ToInt16(data, p - 2),
-                    4 => BitConverter.ToInt32(data, p - 4),
-                    _ => BitConverter.ToInt64(data, p - 8),
-                };
+                int length = BitConverter.ToUInt16(data, p);
+                p += 2 + (length == 0xFFFF ? 0 : length);
+                return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(data, p - length, length);
             case 0x6A or 0x6C:
                 byte scale = data[p + 2];
                 int bytes = data[p + 3];
@@ -295,8 +264,8 @@ class Session(TcpClient client, string pg)
             w.Write(0);
             w.Write((ushort)1);
             Type type = reader.GetFieldType(i);
-            if (type == typeof(int) || type == typeof(long) || type == typeof(short))
-                w.Write([0x26, (byte)(type == typeof(long) ? 8 : type == typeof(int) ? 4 : 2)]);
+            if (type == typeof(int) || type == typeof(long))
+                w.Write([0x26, (byte)(type == typeof(long) ? 8 : 4)]);
             else if (type == typeof(decimal))
             {
                 scales[i] = rows.Select(r => r[i] is decimal d ? d.Scale : 0).DefaultIfEmpty().Max();
@@ -332,7 +301,6 @@ class Session(TcpClient client, string pg)
             case DBNull:
                 w.Write((byte)0);
                 break;
-            case short n: w.Write((byte)2); w.Write(n); break;
             case int n: w.Write((byte)4); w.Write(n); break;
             case long n: w.Write((byte)8); w.Write(n); break;
             case decimal d:
