@@ -113,12 +113,11 @@ class Session(TcpClient client, string pg)
         w.Write((byte)0xFF);
         foreach (byte[] option in options)
             w.Write(option);
-        return ((MemoryStream)w.BaseStream).ToArray();
+        return Bytes(w);
     }
 
     byte[] Login()
     {
-        var w = new BinaryWriter(new MemoryStream());
         try
         {
             db = new NpgsqlConnection(pg);
@@ -126,10 +125,9 @@ class Session(TcpClient client, string pg)
         }
         catch (Exception ex)
         {
-            Error(w, ex.Message);
-            w.Write(Done(0x02, 0));
-            return ((MemoryStream)w.BaseStream).ToArray();
+            return Failure(ex.Message);
         }
+        var w = new BinaryWriter(new MemoryStream());
         EnvChange(w, 1, BVarchar("SPDV"), BVarchar("master"));
         EnvChange(w, 7, [5, .. Collation], [0]);
         byte[] name = BVarchar("SQL Server stand-in");
@@ -139,7 +137,7 @@ class Session(TcpClient client, string pg)
         w.Write(name);
         w.Write([10, 50, 0x06, 0x40]);
         w.Write(Done(0, 0));
-        return ((MemoryStream)w.BaseStream).ToArray();
+        return Bytes(w);
     }
 
     byte[] Transaction(byte[] data)
@@ -169,13 +167,12 @@ class Session(TcpClient client, string pg)
             if (request != 5)
                 tx = null;
             w.Write(Done(0, 0));
+            return Bytes(w);
         }
         catch (Exception ex)
         {
-            Error(w, ex.Message);
-            w.Write(Done(0x02, 0));
+            return Failure(ex.Message);
         }
-        return ((MemoryStream)w.BaseStream).ToArray();
     }
 
     // sp_executesql: @stmt, @params (the declarations, which PostgreSQL infers), then the values.
@@ -188,11 +185,18 @@ class Session(TcpClient client, string pg)
             return Failure("Only sp_executesql is supported");
         p += 4;
         var values = new List<(string, object)>();
-        while (p < data.Length)
+        try
         {
-            string name = Encoding.Unicode.GetString(data, p + 1, data[p] * 2);
-            p += 1 + data[p] * 2 + 1;
-            values.Add((name, Value(data, ref p)));
+            while (p < data.Length)
+            {
+                string name = Encoding.Unicode.GetString(data, p + 1, data[p] * 2);
+                p += 1 + data[p] * 2 + 1;
+                values.Add((name, Value(data, ref p)));
+            }
+        }
+        catch (NotSupportedException ex)
+        {
+            return Failure(ex.Message);
         }
         return Execute((string)values[0].Item2, values.Skip(2));
     }
@@ -223,9 +227,9 @@ class Session(TcpClient client, string pg)
 
     byte[] Execute(string sql, IEnumerable<(string, object)> parameters)
     {
-        var w = new BinaryWriter(new MemoryStream());
         try
         {
+            var w = new BinaryWriter(new MemoryStream());
             using var command = new NpgsqlCommand(Translate(sql), db, tx);
             foreach (var (name, value) in parameters)
                 command.Parameters.AddWithValue(name, value);
@@ -233,7 +237,7 @@ class Session(TcpClient client, string pg)
             if (reader.FieldCount == 0)
             {
                 w.Write(Done(0x10, reader.RecordsAffected));
-                return ((MemoryStream)w.BaseStream).ToArray();
+                return Bytes(w);
             }
             var rows = new List<object[]>();
             while (reader.Read())
@@ -244,13 +248,12 @@ class Session(TcpClient client, string pg)
             }
             Results(w, reader, rows);
             w.Write(Done(0x10, rows.Count));
+            return Bytes(w);
         }
-        catch (Exception ex) when (ex is not IOException)
+        catch (Exception ex)
         {
-            Error(w, ex.Message);
-            w.Write(Done(0x02, 0));
+            return Failure(ex.Message);
         }
-        return ((MemoryStream)w.BaseStream).ToArray();
     }
 
     // COLMETADATA and ROW tokens for int, bigint, numeric, text and timestamp columns.
@@ -341,16 +344,10 @@ class Session(TcpClient client, string pg)
         return sql;
     }
 
-    byte[] Failure(string message)
+    // An ERROR token, then DONE with its error bit: the client raises it as a SqlException.
+    static byte[] Failure(string message)
     {
         var w = new BinaryWriter(new MemoryStream());
-        Error(w, message);
-        w.Write(Done(0x02, 0));
-        return ((MemoryStream)w.BaseStream).ToArray();
-    }
-
-    static void Error(BinaryWriter w, string message)
-    {
         byte[] server = BVarchar("SPDV");
         w.Write((byte)0xAA);
         w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + server.Length + 1 + 4));
@@ -361,6 +358,8 @@ class Session(TcpClient client, string pg)
         w.Write(server);
         w.Write((byte)0);
         w.Write(1);
+        w.Write(Done(0x02, 0));
+        return Bytes(w);
     }
 
     static void EnvChange(BinaryWriter w, byte type, byte[] value, byte[] old)
@@ -379,8 +378,10 @@ class Session(TcpClient client, string pg)
         w.Write(status);
         w.Write((ushort)0xC1);
         w.Write(count);
-        return ((MemoryStream)w.BaseStream).ToArray();
+        return Bytes(w);
     }
+
+    static byte[] Bytes(BinaryWriter w) => ((MemoryStream)w.BaseStream).ToArray();
 
     static byte[] BVarchar(string s) => [(byte)s.Length, .. Encoding.Unicode.GetBytes(s)];
 
