@@ -25,7 +25,6 @@ while (true)
 
 class Session(TcpClient client, string pg)
 {
-    const byte Reply = 4;
     static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
 
     readonly NetworkStream stream = client.GetStream();
@@ -85,17 +84,18 @@ class Session(TcpClient client, string pg)
         return true;
     }
 
+    // A tabular result (type 4) in packets of at most 4096 bytes, the last marked end of message.
     void Send(byte[] message)
     {
-        const int size = 4096 - 8;
-        for (int offset = 0, packet = 1; offset < message.Length || offset == 0; offset += size, packet++)
+        for (int offset = 0, packet = 1; ; packet++)
         {
-            int length = Math.Min(size, message.Length - offset);
-            bool last = offset + length >= message.Length;
-            stream.Write([Reply, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet, 0]);
+            int length = Math.Min(4096 - 8, message.Length - offset);
+            bool last = offset + length == message.Length;
+            stream.Write([4, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet, 0]);
             stream.Write(message, offset, length);
+            offset += length;
             if (last)
-                break;
+                return;
         }
     }
 
