@@ -12,7 +12,7 @@ using Xunit;
 // stand-in and a rate API stand-in on port 5081.
 sealed class Servicio : IDisposable
 {
-    static readonly string Compilado = Path.Combine(Ejecutar.Raiz, "002_WindowsServiceTasaCambio/bin/Debug/net48");
+    public static readonly string Compilado = Path.Combine(Ejecutar.Raiz, "002_WindowsServiceTasaCambio/bin/Debug/net48");
     static readonly Lazy<string> Stubs = new Lazy<string>(() => Ejecutar.Hasta("bash", "stubs/start.sh"));
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "servicio-" + Guid.NewGuid().ToString("N"));
@@ -140,8 +140,7 @@ public class ServicioTests
     [Fact]
     public void El_instalador_registra_el_servicio_con_inicio_automatico()
     {
-        string compilado = Path.Combine(Ejecutar.Raiz, "002_WindowsServiceTasaCambio/bin/Debug/net48");
-        Assert.Contains("OnCommitted", Ejecutar.Hasta("mono", "/usr/lib/mono/4.5/installutil.exe WindowsServiceTasaCambio.exe", compilado));
+        Assert.Contains("OnCommitted", Ejecutar.Hasta("mono", "/usr/lib/mono/4.5/installutil.exe WindowsServiceTasaCambio.exe", Servicio.Compilado));
 
         ServiceInstaller instalador = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single();
         Assert.Equal(new ServicioTasaCambio().ServiceName, instalador.ServiceName);

@@ -262,11 +262,12 @@ class Session(TcpClient client, string pg)
         w.Write((byte)0x81);
         w.Write((ushort)reader.FieldCount);
         var scales = new int[reader.FieldCount];
+        var types = new Type[reader.FieldCount];
         for (int i = 0; i < reader.FieldCount; i++)
         {
             w.Write(0);
             w.Write((ushort)1);
-            Type type = reader.GetFieldType(i);
+            Type type = types[i] = reader.GetFieldType(i);
             if (type == typeof(int) || type == typeof(long))
                 w.Write([0x26, (byte)(type == typeof(long) ? 8 : 4)]);
             else if (type == typeof(decimal))
@@ -290,7 +291,7 @@ class Session(TcpClient client, string pg)
         {
             w.Write((byte)0xD1);
             for (int i = 0; i < row.Length; i++)
-                Write(w, row[i], scales[i], reader.GetFieldType(i) == typeof(string));
+                Write(w, row[i], scales[i], types[i] == typeof(string));
         }
     }
 
