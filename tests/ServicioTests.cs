@@ -130,10 +130,16 @@ public class ServicioTests
     [Fact]
     public void A_medianoche_reinicia_el_temporizador_de_primer_intento()
     {
-        using (var servicio = new Servicio(faketime: DateTime.Today.ToString("yyyy-MM-dd") + " 23:59:57"))
+        // The API's rate has the date of the newest stored one, which marks the day's rate as had.
+        Ejecutar.Sql($"DELETE FROM {Tasas}; INSERT INTO {Tasas} (\"Fecha\", \"Valor\") VALUES ('2026-01-02 08:00', 36.55)");
+        using (var servicio = new Servicio(faketime: DateTime.Today.ToString("yyyy-MM-dd") + " 23:59:50"))
         {
+            Assert.True(servicio.Esperar("No hay nuevas tasas para actualizar. Última tasa: 36.55"), servicio.Log);
+            Ejecutar.Sql($"INSERT INTO {Tasas} (\"Fecha\", \"Valor\") VALUES ('2026-01-03 08:00', 36.73)");
             Assert.True(servicio.Esperar("Reiniciando servicio al final del día."), servicio.Log);
             Assert.True(servicio.Esperar("Temporizador reiniciado con un intervalo de 1 segundos"), servicio.Log);
+            // The new day has no rate of its own yet: the poll keeps to the first-attempt interval.
+            Assert.True(servicio.Esperar("Última tasa: 36.73", 2), servicio.Log);
         }
     }
 

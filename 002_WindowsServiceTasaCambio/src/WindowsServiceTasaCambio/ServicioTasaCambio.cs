@@ -38,6 +38,7 @@ namespace WindowsServiceTasaCambio
         private bool tasaActualizadaExitosamente;
         private bool tasaActualizadadeldia;
         private IContainer components;
+        private readonly object bloqueoTemporizador = new object();
 
         private readonly HttpClient httpClient = new HttpClient();
         private readonly ILog log = LogManager.GetLogger(typeof(ServicioTasaCambio));
@@ -111,15 +112,18 @@ namespace WindowsServiceTasaCambio
 
         private void IniciarTemporizador(double interval)
         {
-            if (temporizador != null)
+            lock (bloqueoTemporizador)
             {
-                temporizador.Stop();
-                temporizador.Dispose();
-            }
+                if (temporizador != null)
+                {
+                    temporizador.Stop();
+                    temporizador.Dispose();
+                }
 
-            temporizador = new Timer(interval);
-            temporizador.Elapsed += OnTimer;
-            temporizador.Start();
+                temporizador = new Timer(interval);
+                temporizador.Elapsed += OnTimer;
+                temporizador.Start();
+            }
         }
 
         private void IniciarReinicioDiario()
@@ -138,7 +142,8 @@ namespace WindowsServiceTasaCambio
             // Reiniciar el temporizador principal al estado inicial
             log.Info("Reiniciando servicio al final del día.");
             temporizador.Stop();
-            tasaActualizadaExitosamente = false; // Restablecer la variable de estado
+            tasaActualizadaExitosamente = false; // Restablecer las variables de estado
+            tasaActualizadadeldia = false;
             IniciarTemporizador(temporizadorPrimerIntentoSegundos * 1000); // Reiniciar con el intervalo de primer intento
             log.Info($"Temporizador reiniciado con un intervalo de {temporizadorPrimerIntentoSegundos} segundos");
 
@@ -281,6 +286,7 @@ namespace WindowsServiceTasaCambio
             using (var dbContext = new TasaCambioContext(connectionString))
             using (var transaction = dbContext.Database.BeginTransaction())
             {
+                bool confirmada = false;
                 try
                 {
                     TasaCambio tasaEnDB = dbContext.TasasDeCambio.OrderByDescending(t => t.Fecha).FirstOrDefault();
@@ -297,6 +303,7 @@ namespace WindowsServiceTasaCambio
                         log.Info($"Temporizador ajustado a {temporizadorActualizacionMinutos} minutos tras actualización exitosa");
                         tasaActualizadaExitosamente = true; // Marcar la actualización como exitosa
                         transaction.Commit();
+                        confirmada = true;
                         string titulo = "Actualizacion";
                         string mensaje = $"Se ha actualizado la tasa a: {tasaCambio.Valor}.Bs";
                         string notificadorPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Notificador\\Notificador.exe");
@@ -318,7 +325,10 @@ namespace WindowsServiceTasaCambio
                 {
                     // Manejar excepciones
                     log.Error("Ocurrió un error en la aplicación: " + ex.Message + " - " + ex.StackTrace);
-                    transaction.Rollback();
+                    if (!confirmada)
+                    {
+                        transaction.Rollback();
+                    }
                     throw;
                 }
 
