@@ -42,7 +42,7 @@ class Session(TcpClient client, string pg)
                 {
                     case 0x12: Send(PreLogin()); break;
                     case 0x10: Send(Login()); break;
-                    case 0x01: Send(Execute(Encoding.Unicode.GetString(data, SkipHeaders(data), data.Length - SkipHeaders(data)), [])); break;
+                    case 0x01: Send(Execute(Encoding.Unicode.GetString(data.AsSpan(SkipHeaders(data))), [])); break;
                     case 0x03: Send(Rpc(data)); break;
                     case 0x0E: Send(Transaction(data)); break;
                     default: return;
