@@ -45,9 +45,15 @@ static class Ejecutar
         return salida.ToString();
     }
 
+    // PostgreSQL with the SPDV schema and the SQL Server stand-in, started once for all tests.
+    public static readonly Lazy<string> Stubs = new Lazy<string>(() => Hasta("bash", "stubs/start.sh"));
+
     // One value or row of the SPDV database, read through PostgreSQL as the SQL Server stand-in stores it.
-    public static string Sql(string sql) =>
-        Hasta("psql", "-h localhost -U spdv -d spdv -tA -v ON_ERROR_STOP=1", entrada: sql).Trim();
+    public static string Sql(string sql)
+    {
+        _ = Stubs.Value;
+        return Hasta("psql", "-h localhost -U spdv -d spdv -tA -v ON_ERROR_STOP=1", entrada: sql).Trim();
+    }
 
     public static bool Esperar(Func<bool> condicion, int segundos = 30)
     {

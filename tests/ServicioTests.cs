@@ -13,7 +13,6 @@ using Xunit;
 sealed class Servicio : IDisposable
 {
     public static readonly string Compilado = Path.Combine(Ejecutar.Raiz, "002_WindowsServiceTasaCambio/bin/Debug/net48");
-    static readonly Lazy<string> Stubs = new Lazy<string>(() => Ejecutar.Hasta("bash", "stubs/start.sh"));
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "servicio-" + Guid.NewGuid().ToString("N"));
     public readonly StringBuilder Salida = new StringBuilder();
@@ -21,7 +20,7 @@ sealed class Servicio : IDisposable
 
     public Servicio(string direccion = "localhost", bool conApi = true, string faketime = null)
     {
-        _ = Stubs.Value;
+        _ = Ejecutar.Stubs.Value;
         Ejecutar.Hasta("cp", $"-r {Compilado} {Dir}");
         File.Delete(Path.Combine(Dir, "ServicioTasaCambio.log"));
         string config = Path.Combine(Dir, "D:", "SPDV", "config");
